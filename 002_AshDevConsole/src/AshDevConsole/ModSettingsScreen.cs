@@ -79,13 +79,15 @@ internal static class ModSettingsScreen
     public static bool AnySettings => AllRows().Count > 0;
 
     /// <summary>Open the screen. Safe to call from a main-menu button or the pause menu.</summary>
-    public static void Open()
+    public static void Open() => Build(keepDraft: false);
+
+    private static void Build(bool keepDraft)
     {
         try
         {
-            // Open always starts with an empty draft. Reopen puts the draft back after this
-            // returns.
-            _edits.Clear();
+            // Open always starts with an empty draft. Reopen keeps its draft, so the rebuilt rows
+            // show it.
+            if (!keepDraft) _edits.Clear();
             // Rows are keyed by "modId/key". If a mod declares the same key twice, the later
             // declaration wins.
             _rows = AllRows().GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.Last());
@@ -257,13 +259,10 @@ internal static class ModSettingsScreen
     /// <summary>Reset rebuilds the dialog: close the top dialog, re-open, keep the draft.</summary>
     private static void Reopen()
     {
-        // This copy is needed because Open clears _edits.
-        var draft = new Dictionary<string, object>(_edits);
         // The old dialog must be closed before Open. Otherwise the new dialog would be the last
         // "Dialog" child and get closed instead.
         CloseTopDialog();
-        Open();
-        foreach (var kv in draft) _edits[kv.Key] = kv.Value;
+        Build(keepDraft: true);
     }
 
     /// <summary>Closes the last child of the root window whose name contains "Dialog".</summary>
