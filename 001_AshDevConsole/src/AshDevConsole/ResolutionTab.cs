@@ -103,6 +103,85 @@ namespace AshDevConsole
                 : "answer: loader default — provider fell back (disabled/faulting)";
         }
 
+        /// <summary>
+        /// The tab's content from one snapshot: a card per matching capability (answer, provider chain, consumers),
+        /// then the matching events, the better-with hints, and the loader's diagnostics and save notices with this
+        /// tab's own warning.
+        /// </summary>
+        public static void Render(VBoxContainer list, float width, string q)
+        {
+            // Lowered once here, as CapMatches and EventMatches expect.
+            q = (q ?? "").ToLowerInvariant();
+            ResolutionSnapshot s = ResolutionSnapshot.Capture(WorldStateBroker.Instance);
+            int shown = 0;
+            foreach (CapabilityView c in s.Capabilities.Where(c => CapMatches(c, q)))
+            {
+                list.AddChild(CapabilityCard(c, width));
+                shown++;
+            }
+            foreach (EventRow e in s.Events.Where(e => EventMatches(e, q)))
+            {
+                list.AddChild(EventCard(e, width));
+                shown++;
+            }
+            foreach (BetterWith r in s.BetterWith) list.AddChild(RecCard(r, width));
+            foreach (string d in s.Diagnostics) list.AddChild(StatusLine(d, CAmber));
+            foreach (string n in s.SaveNotices) list.AddChild(StatusLine(n, CCrimson));
+            if (_persistWarning != null) list.AddChild(StatusLine(_persistWarning, CCrimson));
+            if (shown == 0) list.AddChild(Muted("Nothing matches \"" + q + "\".", 12));
+        }
+
+        private static Control CapabilityCard(CapabilityView c, float width)
+        {
+            var card = new PanelContainer();
+            card.AddThemeStyleboxOverride("panel", Box(CPanel, CEdge, 1, 6));
+            var col = new VBoxContainer();
+            col.AddThemeConstantOverride("separation", 4);
+            card.AddChild(col);
+
+            var head = new HBoxContainer();
+            head.AddThemeConstantOverride("separation", 8);
+            head.AddChild(Text(c.Id.ToString(), 14, CInk, expand: true));
+            head.AddChild(Chip(c.Mode.ToString(), CGunmetal));
+            if (!string.IsNullOrEmpty(c.Unit)) head.AddChild(Chip(c.Unit, CGunmetal));
+            col.AddChild(head);
+            col.AddChild(Muted(AnswerLine(c), 12, c.AnsweredByProvider ? CGreen : CAmber));
+
+            bool overridden = false;
+            foreach (ProviderRow row in c.Chain)
+            {
+                overridden |= row.Overridden;
+                col.AddChild(ProviderChainRow(c.Id, row));
+            }
+            col.AddChild(Muted("consumers: " + (c.Consumers.Count > 0 ? string.Join(", ", c.Consumers) : "—"), 12));
+            if (overridden) col.AddChild(ResetButton(c.Id));
+            return card;
+        }
+
+        /// <summary>
+        /// One provider: its state by mark, tag and colour, and Disable on an active row or Enable on a row the user
+        /// disabled. A faulted row gets neither.
+        /// </summary>
+        private static Control ProviderChainRow(CapabilityId cap, ProviderRow row)
+        {
+            string mark = row.State == ProviderState.Faulted ? "✗" : row.State == ProviderState.Disabled ? "○" : "●";
+            Color color = row.State == ProviderState.Faulted ? CCrimson : row.State == ProviderState.Disabled ? CMuted : CGreen;
+            string tag = row.State.ToString().ToLowerInvariant() + (row.Overridden ? " · overridden" : "");
+            string pri = row.EffectivePriority == row.Priority ? row.Priority.ToString() : row.Priority + " → " + row.EffectivePriority;
+            if (row.State == ProviderState.Faulted) return ChainRow(mark, row.ModId, pri, tag, color);
+
+            bool enable = row.State == ProviderState.Disabled;
+            Button toggle = SmallButton(enable ? "Enable" : "Disable", enable ? CTeal : CGunmetal);
+            toggle.Pressed += () =>
+            {
+                _persistWarning = WorldStateBroker.Instance.SetProviderEnabled(cap, row.ModId, enable)
+                    ? null
+                    : "Could not save the override for " + row.ModId + " on " + cap + "; it holds until the game closes.";
+                RequestRefresh?.Invoke();
+            };
+            return ChainRow(mark, row.ModId, pri, tag, color, toggle);
+        }
+
         private static Control EventCard(EventRow e, float width)
         {
             // The event's OWN names, not a capability's winner/fallback/provider: those slots do not exist here. The
