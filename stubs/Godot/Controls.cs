@@ -14,13 +14,6 @@ namespace Godot
         public void Show() => Visible = true;
 
         public void Hide() => Visible = false;
-
-        public bool IsVisibleInTree()
-        {
-            for (Node n = this; n is not null; n = n.GetParent())
-                if (n is CanvasItem c && !c.Visible) return false;
-            return true;
-        }
     }
 
     public class Control : CanvasItem
@@ -51,8 +44,6 @@ namespace Godot
         public void AddThemeConstantOverride(string name, int constant) => _theme["constant/" + name] = constant;
 
         public StyleBox GetThemeStylebox(string name) => _theme.GetValueOrDefault("stylebox/" + name) as StyleBox;
-
-        public Color GetThemeColor(string name) => _theme.GetValueOrDefault("color/" + name) is Color c ? c : Colors.White;
     }
 
     public class Container : Control { }

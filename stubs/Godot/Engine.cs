@@ -75,8 +75,6 @@ namespace Godot
 
         internal Node Parent;
 
-        public Node GetParent() => Parent;
-
         public void AddChild(Node node)
         {
             node.Parent?._children.Remove(node);
