@@ -79,13 +79,13 @@ internal static class ModSettingsScreen
     public static bool AnySettings => AllRows().Count > 0;
 
     /// <summary>Open the screen. Safe to call from a main-menu button or the pause menu.</summary>
-    public static void Open() => Build(keepDraft: false);
+    public static void Open() => Open(keepDraft: false);
 
-    private static void Build(bool keepDraft)
+    private static void Open(bool keepDraft)
     {
         try
         {
-            // Open always starts with an empty draft. Reopen keeps its draft, so the rebuilt rows
+            // A button's Open starts with an empty draft. Reopen keeps its draft, so the rebuilt rows
             // show it.
             if (!keepDraft) _edits.Clear();
             // Rows are keyed by "modId/key". If a mod declares the same key twice, the later
@@ -262,7 +262,7 @@ internal static class ModSettingsScreen
         // The old dialog must be closed before Open. Otherwise the new dialog would be the last
         // "Dialog" child and get closed instead.
         CloseTopDialog();
-        Build(keepDraft: true);
+        Open(keepDraft: true);
     }
 
     /// <summary>Closes the last child of the root window whose name contains "Dialog".</summary>
