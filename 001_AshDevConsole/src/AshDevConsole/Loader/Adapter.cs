@@ -92,11 +92,11 @@ public sealed class Adapter : NativeLoaderAdapter
                 return;
             _tree.ProcessFrame += PumpFrame;
             _pumpConnected = true;
-            Log0("reliable pump connected: SceneTree.ProcessFrame -> Bus.GameTick (every frame).");
+            Log("reliable pump connected: SceneTree.ProcessFrame -> Bus.GameTick (every frame).");
         }
         catch (Exception ex)
         {
-            Log0("pump connect failed (will retry): " + ex.Message);
+            Log("pump connect failed (will retry): " + ex.Message);
         }
     }
 
@@ -118,7 +118,7 @@ public sealed class Adapter : NativeLoaderAdapter
         }
         catch (Exception ex)
         {
-            Log0("pump frame error: " + ex.Message);
+            Log("pump frame error: " + ex.Message);
         }
     }
 
@@ -128,7 +128,7 @@ public sealed class Adapter : NativeLoaderAdapter
             _loaderTickFrame = Godot.Engine.GetProcessFrames();
     }
 
-    static void Log0(string m)
+    static void Log(string m)
     {
         try
         {
