@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using RenriMex.ModLoader;
@@ -27,7 +29,6 @@ public sealed class Adapter : NativeLoaderAdapter
     }
 
     // NoInlining keeps the RenriMex.NativeKit symbols (LoaderHost) out of the calling method.
-    
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Go()
     {
@@ -36,7 +37,6 @@ public sealed class Adapter : NativeLoaderAdapter
     }
 
     // Extras kept in its own NoInlined method so the calling method doesn't carry the reference.
-    
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Extras()
     {
@@ -49,20 +49,20 @@ public sealed class Adapter : NativeLoaderAdapter
             if (!string.IsNullOrEmpty(text))
                 DevConsoleMod.Status("[color=#c8b7ff]" + text + "[/color]");
         });
-        var tabs = AppDomain.CurrentDomain.GetData("renrimex.tools.tabs")
-                       as System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>;
+        var tabs = AppDomain.CurrentDomain.GetData(DevConsoleMod.TabsKey)
+                       as List<Dictionary<string, object>>;
         if (tabs == null)
         {
-            tabs = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
-            AppDomain.CurrentDomain.SetData("renrimex.tools.tabs", tabs);
+            tabs = new List<Dictionary<string, object>>();
+            AppDomain.CurrentDomain.SetData(DevConsoleMod.TabsKey, tabs);
         }
         lock (tabs)
         {
-            tabs.RemoveAll(t => (string)t["name"] == "Capabilities");
-            tabs.Add(new System.Collections.Generic.Dictionary<string, object>
+            tabs.RemoveAll(t => (string)t["name"] == ResolutionTab.TabName);
+            tabs.Add(new Dictionary<string, object>
             {
-                ["name"] = "Capabilities",
-                ["render"] = (System.Action<VBoxContainer, float, string>)ResolutionTab.Render,
+                ["name"] = ResolutionTab.TabName,
+                ["render"] = (Action<VBoxContainer, float, string>)ResolutionTab.Render,
                 ["signature"] = (Func<string>)ResolutionTab.Signature,
                 ["setRefresh"] = (Action<Action>)(a => ResolutionTab.RequestRefresh = a),
             });
@@ -132,8 +132,8 @@ public sealed class Adapter : NativeLoaderAdapter
     {
         try
         {
-            var logPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ashdevconsole.log");
-            System.IO.File.AppendAllText(
+            var logPath = Path.Combine(Path.GetTempPath(), "ashdevconsole.log");
+            File.AppendAllText(
                 logPath,
                 DateTime.Now.ToString("HH:mm:ss") + "  [loader] " + m + Environment.NewLine);
         }
