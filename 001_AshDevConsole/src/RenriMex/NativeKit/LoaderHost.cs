@@ -37,8 +37,8 @@ namespace RenriMex.NativeKit
                 // Only whether the key is present matters; the stored mod id just records which
                 // caller installed first. The lock stops two threads in this type from both seeing
                 // null and both adding a refresher.
-                if (System.AppDomain.CurrentDomain.GetData(MirrorKey) != null) return;
-                System.AppDomain.CurrentDomain.SetData(MirrorKey, byModId);
+                if (AppDomain.CurrentDomain.GetData(MirrorKey) != null) return;
+                AppDomain.CurrentDomain.SetData(MirrorKey, byModId);
                 Shared.AddRefresher(MirrorLoader);
             }
         }
@@ -51,11 +51,10 @@ namespace RenriMex.NativeKit
 
             foreach (DevCommand c in DevConsole.Commands)
             {
-                var captured = c;
                 // This runs on every refresh, so the bridge's command list follows the loader's
                 // current list. Invocation goes back through the loader's console, not through the
                 // command's own action.
-                Shared.RegisterDevCommand(c.ModId, c.Category, c.Label, () => DevConsole.Invoke(captured), c.PlayerSafe);
+                Shared.RegisterDevCommand(c.ModId, c.Category, c.Label, () => DevConsole.Invoke(c), c.PlayerSafe);
                 Shared.RegisterModName(c.ModId, ModSettings.DisplayName(c.ModId));
             }
             foreach (ModSetting s in ModSettings.Settings)
@@ -175,8 +174,7 @@ namespace RenriMex.NativeKit
             // consulted.
             try
             {
-                int gens;
-                if (_ctx.TryQuery<T>(req, out value, out gens)) return true;
+                if (_ctx.TryQuery<T>(req, out value, out _)) return true;
             }
             catch { /* fall through to the bridge */ }
 
