@@ -20,7 +20,7 @@ namespace AshDevConsole
         // Assembly names of older copies installed as plain mods.
         private static readonly string[] OlderAssemblies = ["AshDevConsole"];
 
-        /// <summary>Entry ritual; the host carries the route.</summary>
+        /// <summary>Native entry: starts the console on a NativeHost; the route names the loader that called it.</summary>
         public static void ApplyAll(string route)
         {
             Start(new RenriMex.NativeKit.NativeHost(ModId, route, Log, "RenriMex Tools"));
@@ -353,10 +353,9 @@ namespace AshDevConsole
             b.AddThemeStyleboxOverride("hover", Box(CGunHover, sel ? CCrimson : CEdge, 1, 5));
             b.AddThemeStyleboxOverride("pressed", Box(CGunDown, CEdge, 1, 5));
             b.AddThemeColorOverride("font_color", sel ? Colors.White : CInk);
-            var captured = name;
             b.Pressed += () =>
             {
-                _activeTab = captured;
+                _activeTab = name;
                 if (_search is not null)
                 {
                     _search.Text = ""; // tabs and the global search are the same surface
@@ -464,8 +463,8 @@ namespace AshDevConsole
         {
             _cmdList!.AddChild(SectionHeader("Search: \"" + q + "\""));
             var hits = 0;
-            var inAoA = ("open aoa dev menu".Contains(q.ToLowerInvariant()) || "aoa".Contains(q.ToLowerInvariant())
-                || "console".Contains(q.ToLowerInvariant()));
+            var inAoA = "open aoa dev menu".Contains(q.ToLowerInvariant()) || "aoa".Contains(q.ToLowerInvariant())
+                || "console".Contains(q.ToLowerInvariant());
             if (inAoA)
             {
                 BuildAoASection(width);

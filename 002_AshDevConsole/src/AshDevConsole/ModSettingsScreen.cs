@@ -57,7 +57,7 @@ internal static class ModSettingsScreen
     private const int RailFontSize = 16;
 
     /// <summary>Rail width as the player's in-game UI scale multiplies it, capped.</summary>
-    private static float RailWidth => Godot.Mathf.Min((250) * ToolsUiScale.Value, 380);
+    private static float RailWidth => Godot.Mathf.Min(250 * ToolsUiScale.Value, 380);
 
     /// <summary>Same scale for the rail buttons: a scaled-up player must scale their labels too.</summary>
     private static float RailButtonHeight => 38 * ToolsUiScale.Value;
