@@ -32,7 +32,7 @@ internal static class PauseMenuPatch
     }
 
     /// <summary>Index of the child named <paramref name="name"/>, or -1.</summary>
-    private static int IndexOfChild(Godot.Node parent, string name)
+    private static int IndexOfChild(Node parent, string name)
     {
         var children = parent.GetChildren(false);
         for (int i = 0; i < children.Count; i++)
@@ -83,10 +83,10 @@ internal static class PauseMenuPatch
         return found;
     }
 
-    private static bool HasChildNamed(Godot.Node parent, string name) =>
+    private static bool HasChildNamed(Node parent, string name) =>
         parent.GetChildren(false).Any(c => c.Name == name);
 
-    private static void Walk(Godot.Node node, Action<Godot.Node> visit)
+    private static void Walk(Node node, Action<Node> visit)
     {
         visit(node);
         foreach (var child in node.GetChildren(false))
