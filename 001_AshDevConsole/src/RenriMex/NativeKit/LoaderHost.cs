@@ -156,15 +156,7 @@ namespace RenriMex.NativeKit
             // The bridge copy applies the validate-or-fallback rule itself, and a throwing
             // provider also yields the fallback. A sibling reading through the bridge therefore
             // gets a valid value or the fallback, never an exception.
-            Shared.Publish(owner, name, version, () =>
-            {
-                try
-                {
-                    T v = provide();
-                    return validate == null || validate(v) ? v : fallback;
-                }
-                catch { return fallback; }
-            });
+            Shared.Publish(owner, name, version, provide, fallback, validate);
         }
 
         public bool TryQuery<T>(string owner, string name, int version, out T value)

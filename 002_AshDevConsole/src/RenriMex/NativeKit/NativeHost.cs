@@ -91,24 +91,13 @@ namespace RenriMex.NativeKit
             Shared.RegisterDevCommand(ModId, category ?? ModId, label, action, true);
         }
 
-        /// <summary>
-        /// Published to the bridge with the loader's rule: a value that fails validate, or a provider that throws,
-        /// gives the fallback.
-        /// </summary>
+        /// <summary>Published to the bridge, which gives the fallback for a rejected or throwing value.</summary>
         public void PublishCapability<T>(string owner, string name, int version, Func<T> provide, T fallback,
             Func<T, bool> validate = null, string unit = null,
             Func<T, double> scalar = null, double scalarMin = double.NaN, double scalarMax = double.NaN,
             int refreshEveryTicks = 0)
         {
-            Shared.Publish(owner, name, version, () =>
-            {
-                try
-                {
-                    T v = provide();
-                    return validate == null || validate(v) ? v : fallback;
-                }
-                catch { return fallback; }
-            });
+            Shared.Publish(owner, name, version, provide, fallback, validate);
         }
 
         public bool TryQuery<T>(string owner, string name, int version, out T value)

@@ -95,11 +95,22 @@ namespace RenriMex.NativeKit
             }, "modId", "key");
         }
 
-        /// <summary>Publishes a live read of one capability; publishing it again replaces the read.</summary>
-        public static void Publish<T>(string owner, string name, int version, Func<T> provide)
+        /// <summary>
+        /// Publishes a live read of one capability with the loader's rule: a value that fails validate, or a provider
+        /// that throws, reads as the fallback. Publishing it again replaces the read.
+        /// </summary>
+        public static void Publish<T>(string owner, string name, int version, Func<T> provide, T fallback, Func<T, bool> validate)
         {
             var capabilities = Get<Dictionary<string, Func<object>>>(CapabilitiesKey);
-            lock (capabilities) capabilities[CapabilityKey(owner, name, version)] = () => provide();
+            lock (capabilities) capabilities[CapabilityKey(owner, name, version)] = () =>
+            {
+                try
+                {
+                    T v = provide();
+                    return validate == null || validate(v) ? v : fallback;
+                }
+                catch { return fallback; }
+            };
         }
 
         /// <summary>Reads that exact capability now; false when none is published or its value is not a T.</summary>
